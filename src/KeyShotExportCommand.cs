@@ -77,7 +77,7 @@ namespace KeyShot
 				UnsafeNativeMethods.setMeterScale((float)unitScale);
 
 				// Begin file export.
-				UnsafeNativeMethods.openFile(ASCIIEncoding.UTF8.GetBytes(result));
+				UnsafeNativeMethods.openFile(ASCIIEncoding.UTF8.GetBytes(result + "\0"));
 
 				KeyShotExport.outputDocument(RhinoDoc.ActiveDoc);
 

@@ -41,11 +41,11 @@ namespace KeyShot
 						activeCam = view.ActiveViewport.Name;
 				}
 			}
-			UnsafeNativeMethods.setActiveCam(ASCIIEncoding.UTF8.GetBytes(activeCam));
+			UnsafeNativeMethods.setActiveCam(ASCIIEncoding.UTF8.GetBytes(activeCam + "\0"));
 
 			// Connect to KeyShot.
 			int version = KeyShotCommand.KeyShotPlugin.Instance.KeyshotVersion;
-			if (!UnsafeNativeMethods.connect(ASCIIEncoding.UTF8.GetBytes(""), version, version+1, false))
+			if (!UnsafeNativeMethods.connect(ASCIIEncoding.UTF8.GetBytes("" + "\0"), version, version+1, false))
 			{
 				return Rhino.Commands.Result.Failure;
 			}

@@ -50,12 +50,12 @@ namespace KeyShot
 						activeCam = view.ActiveViewport.Name;
 				}
 			}
-			UnsafeNativeMethods.setActiveCam(ASCIIEncoding.UTF8.GetBytes(activeCam));
+			UnsafeNativeMethods.setActiveCam(ASCIIEncoding.UTF8.GetBytes(activeCam + "\0"));
 
 			// Connect to KeyShot.
 			int version = KeyShotCommand.KeyShotPlugin.Instance.KeyshotVersion;
 
-			if (!UnsafeNativeMethods.connect(ASCIIEncoding.UTF8.GetBytes(file), version, version+1, true))
+			if (!UnsafeNativeMethods.connect(ASCIIEncoding.UTF8.GetBytes(file + "\0"), version, version+1, true))
 			{
 				Rhino.UI.Dialogs.ShowMessageBox("A connection error occurred. Please check your KeyShot installation.", "KeyShot plugin");
 				return Rhino.Commands.Result.Failure;

@@ -21,5 +21,6 @@ enum GroupFlags
 	luxGROUP_BODY = 65536, 								// this group or any of its parents are hidden because of a hidden body
 	luxGROUP_SCENE_SET = 131072, 						// a scene set that is move with scene set
 	luxGROUP_HAS_CENTER = 262144,  						// This group is the center of something 
-	luxGROUP_HIDDEN_SCENE_SET = 524288					// From LUX 2.1: a scene set that is drawn hidden (overlay)
+	luxGROUP_HIDDEN_SCENE_SET = 524288,					// From LUX 2.1: a scene set that is drawn hidden (overlay)
+	luxGROUP_VISIBLE = 1048576							// the group is visible
 };

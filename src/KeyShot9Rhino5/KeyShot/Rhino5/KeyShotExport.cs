@@ -73,7 +73,7 @@ namespace KeyShot
             if (!String.IsNullOrEmpty(material.Name))
                 name = material.Name;
 
-            UnsafeNativeMethods.setMaterialName(Encoding.UTF8.GetBytes(name));
+            UnsafeNativeMethods.setMaterialName(Encoding.UTF8.GetBytes(name + "\0"));
 
             UnsafeNativeMethods.setDiffuse((float)material.DiffuseColor.R / 255.0f,
                 (float)material.DiffuseColor.G / 255.0f,
@@ -93,7 +93,7 @@ namespace KeyShot
                 Rhino.RhinoDoc.ActiveDoc.Bitmaps.Find(diffuseTexture.FileName,true, out fileName);
                 if (fileName != null && fileName.Length > 0)
                 {
-                    UnsafeNativeMethods.setDiffuseTexture(Encoding.UTF8.GetBytes(fileName));
+                    UnsafeNativeMethods.setDiffuseTexture(Encoding.UTF8.GetBytes(fileName + "\0"));
                 }
                 UnsafeNativeMethods.setDiffuseTextureScale(1.0f/(float)diffuseTexture.UvwTransform[0,0],1.0f/(float)diffuseTexture.UvwTransform[1,1]);
             }
@@ -105,7 +105,7 @@ namespace KeyShot
                 Rhino.RhinoDoc.ActiveDoc.Bitmaps.Find(bumpTexture.FileName, true, out fileName);
                 if (fileName != null && fileName.Length > 0)
                 {
-                    UnsafeNativeMethods.setBumpTexture(Encoding.UTF8.GetBytes(fileName));
+                    UnsafeNativeMethods.setBumpTexture(Encoding.UTF8.GetBytes(fileName + "\0"));
                 }
                 UnsafeNativeMethods.setBumpTextureScale(1.0f / (float)bumpTexture.UvwTransform[0, 0], 1.0f / (float)bumpTexture.UvwTransform[1, 1]);
             }
@@ -117,7 +117,7 @@ namespace KeyShot
                 Rhino.RhinoDoc.ActiveDoc.Bitmaps.Find(opacityTexture.FileName, true, out fileName);
                 if (fileName != null && fileName.Length > 0)
                 {
-                    UnsafeNativeMethods.setOpacityTexture(Encoding.UTF8.GetBytes(fileName));
+                    UnsafeNativeMethods.setOpacityTexture(Encoding.UTF8.GetBytes(fileName + "\0"));
                 }
                 UnsafeNativeMethods.setOpacityTextureScale(1.0f / (float)opacityTexture.UvwTransform[0, 0], 1.0f / (float)opacityTexture.UvwTransform[1, 1]);
             }
@@ -240,7 +240,7 @@ namespace KeyShot
                     continue;
                 }
 
-                UnsafeNativeMethods.beginNURBSObject(Encoding.UTF8.GetBytes(groupName));
+                UnsafeNativeMethods.beginNURBSObject(Encoding.UTF8.GetBytes(groupName + "\0"));
                 // Export NURBS           
                 outputNURBS(nurbsSurf);
 
@@ -304,7 +304,7 @@ namespace KeyShot
             if (meshes.Length > 0)
             {
                 int offset = 0;
-                UnsafeNativeMethods.beginTriangleObject(Encoding.UTF8.GetBytes(groupName));
+                UnsafeNativeMethods.beginTriangleObject(Encoding.UTF8.GetBytes(groupName + "\0"));
                 foreach (Rhino.Geometry.Mesh mesh in meshes)
                 {
                     if (0 == mesh.Faces.Count)
@@ -381,11 +381,11 @@ namespace KeyShot
                     if (ir != null)
                     {                       
                         // Begin group
-                        UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(originalMName));
+                        UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(originalMName + "\0"));
 
                         if (KeyShotCommand.KeyShotPlugin.Instance.KeyshotVersion < 8)
                         {
-                            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(groupName));
+                            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(groupName + "\0"));
                         }
 
                         // Write instances
@@ -413,11 +413,11 @@ namespace KeyShot
                     if (be != null)
                     {
                         // Begin group
-                        UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(originalMName));
+                        UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(originalMName + "\0"));
 
                         if (KeyShotCommand.KeyShotPlugin.Instance.KeyshotVersion < 8)
                         {
-                            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(groupName));
+                            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(groupName + "\0"));
                         }
                         
                         //flag for remove, else add to flag
@@ -444,10 +444,10 @@ namespace KeyShot
                     if (extObj != null)
                     {
                         // Begin group
-                        UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(originalMName));
+                        UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(originalMName + "\0"));
                         if (KeyShotCommand.KeyShotPlugin.Instance.KeyshotVersion < 8)
                         {
-                            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(groupName));
+                            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(groupName + "\0"));
                         }
                         //flag for remove, else add to flag
                         UnsafeNativeMethods.setFlags((int)GetObjectGroupFlags(updated)); 
@@ -471,17 +471,17 @@ namespace KeyShot
                     if (me != null)
                     {
                         // Begin group
-                        UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(originalMName));
+                        UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(originalMName + "\0"));
                         if (KeyShotCommand.KeyShotPlugin.Instance.KeyshotVersion < 8)
                         {
-                            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(groupName));
+                            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(groupName + "\0"));
                         }
                         //flag for remove, else add to flag
                         UnsafeNativeMethods.setFlags((int)GetObjectGroupFlags(updated));
 
                         if (updated)
                         {
-                            UnsafeNativeMethods.beginTriangleObject(Encoding.UTF8.GetBytes(groupName));
+                            UnsafeNativeMethods.beginTriangleObject(Encoding.UTF8.GetBytes(groupName + "\0"));
 
                             // Output Mesh
                             int offset = 0;
@@ -560,7 +560,7 @@ namespace KeyShot
             if (layer.IsVisible)
             {
                 // Write group
-                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(layer.Name));
+                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(layer.Name + "\0"));
 
                 //flag for remove, else add to flag
                 UnsafeNativeMethods.setFlags((int)GroupFlags.luxGROUP_VISIBLE | (int)GroupFlags.luxGROUP_REMOVE_UNUSED_OBJECTS);
@@ -614,7 +614,7 @@ namespace KeyShot
                     fov = Math.Atan(frustumAspect * 12.0 / vp.Camera35mmLensLength) / 3.1415927 * 360;
                 }
 
-                UnsafeNativeMethods.beginCamera(Encoding.UTF8.GetBytes(vp.Name));
+                UnsafeNativeMethods.beginCamera(Encoding.UTF8.GetBytes(vp.Name + "\0"));
                 UnsafeNativeMethods.setLocation(location.X, location.Y, location.Z);
                 UnsafeNativeMethods.setDirection(direction.X, direction.Y, direction.Z);
                 UnsafeNativeMethods.setUp(up.X, up.Y, up.Z);
@@ -647,7 +647,7 @@ namespace KeyShot
                 {
                     fov = Math.Atan(frustumAspect * 12.0 / vp.Camera35mmLensLength) / 3.1415927 * 360;
                 }
-                UnsafeNativeMethods.beginCamera(Encoding.UTF8.GetBytes(v.Name));
+                UnsafeNativeMethods.beginCamera(Encoding.UTF8.GetBytes(v.Name + "\0"));
                 UnsafeNativeMethods.setLocation(location.X, location.Y, location.Z);
                 UnsafeNativeMethods.setDirection(direction.X, direction.Y, direction.Z);
                 UnsafeNativeMethods.setUp(up.X, up.Y, up.Z);
@@ -673,7 +673,7 @@ namespace KeyShot
             outputNamedViews(doc.NamedViews);
 
             // Write root group
-            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fileName));
+            UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fileName + "\0"));
 
             //flag for remove, else add to flag
             UnsafeNativeMethods.setFlags((int) GroupFlags.luxGROUP_VISIBLE);
