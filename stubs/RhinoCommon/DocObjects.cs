@@ -11,7 +11,7 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects
 {
-    public enum ObjectType { None = 0, Brep = 16, Mesh = 32, InstanceReference = 4096, Extrusion = 1073741824 }
+    public enum ObjectType { Brep = 16, Mesh = 32, InstanceReference = 4096, Extrusion = 1073741824 }
 
     public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1 }
 
@@ -173,13 +173,11 @@ namespace Rhino.DocObjects
     {
         readonly RhinoObject[] objects;
 
-        internal InstanceDefinition(string name, RhinoObject[] objects)
+        internal InstanceDefinition(RhinoObject[] objects)
         {
-            Name = name;
             this.objects = objects;
         }
 
-        public string Name { get; }
         public int ObjectCount => objects.Length;
 
         public RhinoObject Object(int index) => objects[index];
@@ -265,7 +263,7 @@ namespace Rhino.DocObjects.Tables
 
         public int Add(string name, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
         {
-            return Add(new InstanceDefinition(name, geometry.Zip(attributes,
+            return Add(new InstanceDefinition(geometry.Zip(attributes,
                 (g, a) => RhinoObject.Create(document, g, a)).ToArray()));
         }
     }

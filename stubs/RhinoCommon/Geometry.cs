@@ -96,7 +96,7 @@ namespace Rhino.Geometry
 
     public abstract class GeometryBase { }
 
-    public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
+    public enum MeshType { Render = 1 }
 
     public class MeshingParameters
     {
@@ -200,7 +200,7 @@ namespace Rhino.Geometry
         public List<ControlPoint> Points { get; } = new List<ControlPoint>();
     }
 
-    public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2 }
+    public enum BrepLoopType { Outer = 1, Inner = 2 }
 
     public class BrepTrim
     {

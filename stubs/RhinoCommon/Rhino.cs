@@ -96,9 +96,9 @@ namespace Rhino
 
 namespace Rhino.Commands
 {
-    public enum Result { Success = 0, Cancel = 1, Failure = 3 }
+    public enum Result { Success = 0, Failure = 3 }
 
-    public enum RunMode { Interactive = 0, Scripted = 1 }
+    public enum RunMode { Interactive = 0 }
 
     public abstract class Command
     {
@@ -112,7 +112,7 @@ namespace Rhino.Commands
 
 namespace Rhino.PlugIns
 {
-    public enum LoadReturnCode { ErrorNoDialog = -1, ErrorShowDialog = 0, Success = 1 }
+    public enum LoadReturnCode { ErrorShowDialog = 0, Success = 1 }
 
     public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2 }
 
