@@ -22,7 +22,6 @@ namespace KeyShot
             //check if the object had a material assigned at the _object_ level
             //and return it if so
             Rhino.DocObjects.Material mat = obj.GetMaterial(true);
-            Guid idcheck = obj.Id;
             if (mat != null && !mat.IsDefaultMaterial && mat.Id != Guid.Empty)
             {   // it is important to make sure that the object material is not the default material
                 // because the deafult material returns a weird diffuse color (232,232,232) and

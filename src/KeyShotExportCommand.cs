@@ -16,8 +16,6 @@ namespace KeyShot
 		{
 		}
 
-		private string Str { get; set; }
-
 		public static bool ShowSaveDialogHelper(Rhino.UI.SaveFileDialog dlg)
 		{
 			System.Type t = dlg.GetType();

@@ -5,7 +5,6 @@ namespace KeyShot
     public class KeyShotHelpCommand : Rhino.Commands.Command
     {
         public KeyShotHelpCommand() { }
-        private string Str {get; set;}
         public override string EnglishName
         {
             get { return "KeyShot9Help"; }

@@ -12,8 +12,6 @@ namespace KeyShot
 		{
 		}
 
-		private string Str { get; set; }
-
 		public override string EnglishName
 		{
 			get { return "KeyShot9Render"; }
