@@ -42,7 +42,7 @@ namespace KeyShot
 		protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
 		{
 			string file = "Untitled.3dm";
-			if (false == String.IsNullOrEmpty(RhinoDoc.ActiveDoc.Name))
+			if (!String.IsNullOrEmpty(RhinoDoc.ActiveDoc.Name))
 				file = RhinoDoc.ActiveDoc.Name;
 			if (file.EndsWith("3dm"))
 			{
@@ -75,7 +75,7 @@ namespace KeyShot
 				UnsafeNativeMethods.setMeterScale((float)unitScale);
 
 				// Begin file export.
-				UnsafeNativeMethods.openFile(ASCIIEncoding.UTF8.GetBytes(result + "\0"));
+				UnsafeNativeMethods.openFile(Encoding.UTF8.GetBytes(result + "\0"));
 
 				KeyShotExport.outputDocument(RhinoDoc.ActiveDoc);
 

@@ -39,11 +39,11 @@ namespace KeyShot
 						activeCam = view.ActiveViewport.Name;
 				}
 			}
-			UnsafeNativeMethods.setActiveCam(ASCIIEncoding.UTF8.GetBytes(activeCam + "\0"));
+			UnsafeNativeMethods.setActiveCam(Encoding.UTF8.GetBytes(activeCam + "\0"));
 
 			// Connect to KeyShot.
 			int version = KeyShotCommand.KeyShotPlugin.Instance.KeyshotVersion;
-			if (!UnsafeNativeMethods.connect(ASCIIEncoding.UTF8.GetBytes("" + "\0"), version, version+1, false))
+			if (!UnsafeNativeMethods.connect(Encoding.UTF8.GetBytes("\0"), version, version+1, false))
 			{
 				return Rhino.Commands.Result.Failure;
 			}

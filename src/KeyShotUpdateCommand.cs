@@ -22,7 +22,7 @@ namespace KeyShot
 		protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
 		{
 			string file = "Untitled.3dm";
-			if (false == String.IsNullOrEmpty(RhinoDoc.ActiveDoc.Name))
+			if (!String.IsNullOrEmpty(RhinoDoc.ActiveDoc.Name))
 				file = RhinoDoc.ActiveDoc.Name;
 			if (file.EndsWith("3dm"))
 			{
@@ -48,12 +48,12 @@ namespace KeyShot
 						activeCam = view.ActiveViewport.Name;
 				}
 			}
-			UnsafeNativeMethods.setActiveCam(ASCIIEncoding.UTF8.GetBytes(activeCam + "\0"));
+			UnsafeNativeMethods.setActiveCam(Encoding.UTF8.GetBytes(activeCam + "\0"));
 
 			// Connect to KeyShot.
 			int version = KeyShotCommand.KeyShotPlugin.Instance.KeyshotVersion;
 
-			if (!UnsafeNativeMethods.connect(ASCIIEncoding.UTF8.GetBytes(file + "\0"), version, version+1, true))
+			if (!UnsafeNativeMethods.connect(Encoding.UTF8.GetBytes(file + "\0"), version, version+1, true))
 			{
 				Rhino.UI.Dialogs.ShowMessageBox("A connection error occurred. Please check your KeyShot installation.", "KeyShot plugin");
 				return Rhino.Commands.Result.Failure;
