@@ -19,7 +19,7 @@ namespace KeyShot
 		public static bool ShowSaveDialogHelper(Rhino.UI.SaveFileDialog dlg)
 		{
 			System.Type t = dlg.GetType();
-			MethodInfo m = null;
+			MethodInfo m;
 
 			if (RhinoApp.ExeVersion < 6)
 			{
@@ -30,8 +30,7 @@ namespace KeyShot
 				m = t.GetMethod("ShowSaveDialog");
 			}
 
-			bool result = (bool)m.Invoke(dlg, BindingFlags.Public | BindingFlags.InvokeMethod, null, null, null);
-			return result;
+			return (bool)m.Invoke(dlg, BindingFlags.Public | BindingFlags.InvokeMethod, null, null, null);
 		}
 
 		public override string EnglishName
@@ -51,8 +50,7 @@ namespace KeyShot
 
 			KeyShotCommand.KeyShotPlugin.Instance.LayerDatas.Clear();
 
-			Rhino.UI.SaveFileDialog d;
-			d = new Rhino.UI.SaveFileDialog
+			Rhino.UI.SaveFileDialog d = new Rhino.UI.SaveFileDialog
 			{
 				Filter = "KeyShot (.bip)|*.bip||",
 				InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal),
@@ -67,7 +65,7 @@ namespace KeyShot
 				// Add .bip to the file name if it's not already there.
 				if (!result.EndsWith(".bip"))
 				{
-					result = result.Insert(result.Length, ".bip");
+					result += ".bip";
 				}
 
 				// Set the meter scale based on our models unit scale.

@@ -151,10 +151,7 @@ namespace KeyShotCommand
 
         private void removeRuiFromDir(string dir)
         {
-            StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.Append(dir);
-            stringBuilder.AppendFormat("{0}.rui", Assembly.GetName().Name);
-            string path = stringBuilder.ToString();
+            string path = dir + Assembly.GetName().Name + ".rui";
             if (System.IO.File.Exists(path))
             {
                 try
@@ -169,21 +166,15 @@ namespace KeyShotCommand
 
         protected override Rhino.PlugIns.LoadReturnCode OnLoad(ref string errorMessage)
         {
-            string version;
-            version = Settings.GetString("PlugInVersion", null);
+            string version = Settings.GetString("PlugInVersion", null);
             if (!string.IsNullOrEmpty(version) && string.Compare(Version, version, StringComparison.OrdinalIgnoreCase) == 0)
                 return Rhino.PlugIns.LoadReturnCode.Success;
-            StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.Append(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
-            stringBuilder.Append("\\McNeel\\Rhinoceros\\6.0\\UI\\Plug-ins\\");
-            removeRuiFromDir(stringBuilder.ToString());
+            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            removeRuiFromDir(appData + "\\McNeel\\Rhinoceros\\6.0\\UI\\Plug-ins\\");
             GuidAttribute guidAttribute = (GuidAttribute)Assembly.GetCustomAttributes(typeof(GuidAttribute), true)[0];
             string value = guidAttribute.Value;
-            stringBuilder.Clear();
-            stringBuilder.Append(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
-            stringBuilder.Append("\\McNeel\\Rhinoceros\\5.0\\Plug-ins\\");
-            stringBuilder.Append(string.Format("{0} ({1})\\settings\\", Assembly.GetName().Name, value));
-            removeRuiFromDir(stringBuilder.ToString());
+            removeRuiFromDir(appData + "\\McNeel\\Rhinoceros\\5.0\\Plug-ins\\" +
+                string.Format("{0} ({1})\\settings\\", Assembly.GetName().Name, value));
             Settings.SetString("PlugInVersion", Version);
             return Rhino.PlugIns.LoadReturnCode.Success;
         }
