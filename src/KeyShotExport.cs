@@ -58,10 +58,8 @@ namespace KeyShot
                 material.Reflectivity = 1;
                 material.Shine = 255;
 
-                String name = layer.Name;
-                material.Name = string.Format("{0}:{1}:{2}:{3}", name, material.DiffuseColor.R,
+                material.Name = string.Format("{0}:{1}:{2}:{3}", layer.Name, material.DiffuseColor.R,
                     material.DiffuseColor.G, material.DiffuseColor.B);
-                gotMaterial = true;
             }
             return material;
         }
@@ -74,9 +72,9 @@ namespace KeyShot
 
             UnsafeNativeMethods.setMaterialName(Encoding.UTF8.GetBytes(name + "\0"));
 
-            UnsafeNativeMethods.setDiffuse((float)material.DiffuseColor.R / 255.0f,
-                (float)material.DiffuseColor.G / 255.0f,
-                (float)material.DiffuseColor.B / 255.0f);
+            UnsafeNativeMethods.setDiffuse(material.DiffuseColor.R / 255.0f,
+                material.DiffuseColor.G / 255.0f,
+                material.DiffuseColor.B / 255.0f);
 
             UnsafeNativeMethods.setSpecular(
                 ((float)(material.Reflectivity * material.SpecularColor.R)) / 255.0f,
@@ -88,7 +86,6 @@ namespace KeyShot
             String fileName;
             if (diffuseTexture != null && diffuseTexture.Enabled && diffuseTexture.FileName.Length > 0)
             {
-                fileName = null;
                 Rhino.RhinoDoc.ActiveDoc.Bitmaps.Find(diffuseTexture.FileName,true, out fileName);
                 if (fileName != null && fileName.Length > 0)
                 {
@@ -100,7 +97,6 @@ namespace KeyShot
             Rhino.DocObjects.Texture bumpTexture = material.GetBumpTexture();
             if (bumpTexture != null && bumpTexture.Enabled && bumpTexture.FileName.Length > 0)
             {
-                fileName = null;
                 Rhino.RhinoDoc.ActiveDoc.Bitmaps.Find(bumpTexture.FileName, true, out fileName);
                 if (fileName != null && fileName.Length > 0)
                 {
@@ -112,7 +108,6 @@ namespace KeyShot
             Rhino.DocObjects.Texture opacityTexture = material.GetTransparencyTexture();
             if (opacityTexture != null && opacityTexture.Enabled && opacityTexture.FileName.Length > 0)
             {
-                fileName = null;
                 Rhino.RhinoDoc.ActiveDoc.Bitmaps.Find(opacityTexture.FileName, true, out fileName);
                 if (fileName != null && fileName.Length > 0)
                 {
@@ -246,9 +241,7 @@ namespace KeyShot
                 foreach (Rhino.Geometry.BrepLoop loop in face.Loops)
                 {
                     UnsafeNativeMethods.addTrimCount(loop.Trims.Count);
-                    int insideType = 0;
-                    if (loop.LoopType == Rhino.Geometry.BrepLoopType.Inner) insideType = 0;
-                    else insideType = 1;
+                    int insideType = loop.LoopType == Rhino.Geometry.BrepLoopType.Inner ? 0 : 1;
                     UnsafeNativeMethods.addTrimInside(insideType);
                     foreach (Rhino.Geometry.BrepTrim trim in loop.Trims)
                     {
@@ -575,7 +568,7 @@ namespace KeyShot
                 Rhino.DocObjects.Layer[] childLayers = layer.GetChildren();
                 if (childLayers != null)
                 {
-                    foreach (var child in layer.GetChildren())
+                    foreach (var child in childLayers)
                     {
                         outputLayer(child, updated);
                     }
@@ -602,15 +595,15 @@ namespace KeyShot
                 Rhino.Geometry.Point3d location = vp.CameraLocation;
                 Rhino.Geometry.Vector3d direction = vp.CameraDirection;
                 Rhino.Geometry.Vector3d up = vp.CameraUp;
-                double fov = 0;
+                double fov;
                 double frustumAspect = vp.FrustumAspect;
                 if (frustumAspect < 1)
                 {
-                    fov = Math.Atan(12.0 / vp.Camera35mmLensLength) / 3.1415927 * 360;
+                    fov = Math.Atan(12.0 / vp.Camera35mmLensLength) / Math.PI * 360;
                 }
                 else
                 {
-                    fov = Math.Atan(frustumAspect * 12.0 / vp.Camera35mmLensLength) / 3.1415927 * 360;
+                    fov = Math.Atan(frustumAspect * 12.0 / vp.Camera35mmLensLength) / Math.PI * 360;
                 }
 
                 UnsafeNativeMethods.beginCamera(Encoding.UTF8.GetBytes(vp.Name + "\0"));
@@ -636,15 +629,15 @@ namespace KeyShot
                 Rhino.Geometry.Point3d location = vp.CameraLocation;
                 Rhino.Geometry.Vector3d direction = vp.CameraDirection;
                 Rhino.Geometry.Vector3d up = vp.CameraUp;
-                double fov = 0;
+                double fov;
                 double frustumAspect = vp.FrustumAspect;
                 if (frustumAspect < 1)
                 {
-                    fov = Math.Atan(12.0 / vp.Camera35mmLensLength) / 3.1415927 * 360;
+                    fov = Math.Atan(12.0 / vp.Camera35mmLensLength) / Math.PI * 360;
                 }
                 else
                 {
-                    fov = Math.Atan(frustumAspect * 12.0 / vp.Camera35mmLensLength) / 3.1415927 * 360;
+                    fov = Math.Atan(frustumAspect * 12.0 / vp.Camera35mmLensLength) / Math.PI * 360;
                 }
                 UnsafeNativeMethods.beginCamera(Encoding.UTF8.GetBytes(v.Name + "\0"));
                 UnsafeNativeMethods.setLocation(location.X, location.Y, location.Z);
@@ -678,7 +671,7 @@ namespace KeyShot
             UnsafeNativeMethods.setFlags((int) GroupFlags.luxGROUP_VISIBLE);
 
             // Get top level layers.
-            List<Rhino.DocObjects.Layer> toplayers = new System.Collections.Generic.List<Rhino.DocObjects.Layer>();
+            List<Rhino.DocObjects.Layer> toplayers = new List<Rhino.DocObjects.Layer>();
             foreach (Rhino.DocObjects.Layer layer in doc.Layers)
             {
                 if (layer.ParentLayerId == Guid.Empty) toplayers.Add(layer);
